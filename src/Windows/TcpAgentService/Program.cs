@@ -276,7 +276,7 @@ namespace Privobex.BuildMaster.Windows.TcpAgentService
                 pass)
             )
             {
-                service.Description = Description;
+                service.Description = RemoteAgentService.ServiceDescription;
                 service.DelayedStart = true;
                 // The failure counter resets after 7 days, expressed in seconds (604800); each
                 // failure restarts the service after 60 seconds.

@@ -84,9 +84,10 @@ namespace Privobex.BuildMaster.Windows.TcpAgentService
             }
             finally
             {
-                // Another accept is always queued, even after an error; once Stop has closed the
-                // listener this call throws inside the callback.
-                this.listener.BeginAcceptTcpClient(this.AcceptConnection, null);
+                // Another accept is queued, even after an error, while the listener is still
+                // listening; once Stop has closed it, none is.
+                if( this.listener.Server.IsBound )
+                    this.listener.BeginAcceptTcpClient(this.AcceptConnection, null);
             }
         }
 
