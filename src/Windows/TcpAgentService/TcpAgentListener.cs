@@ -29,7 +29,10 @@ namespace Privobex.BuildMaster.Windows.TcpAgentService
 
         public void Stop()
         {
-            this.listener.Stop();
+            lock( this.listener )
+            {
+                this.listener.Stop();
+            }
         }
 
         private void AcceptConnection(IAsyncResult ar)
@@ -85,9 +88,13 @@ namespace Privobex.BuildMaster.Windows.TcpAgentService
             finally
             {
                 // Another accept is queued, even after an error, while the listener is still
-                // listening; once Stop has closed it, none is.
-                if( this.listener.Server.IsBound )
-                    this.listener.BeginAcceptTcpClient(this.AcceptConnection, null);
+                // listening; once Stop has closed it, none is. The lock keeps Stop from running
+                // between the check and the call.
+                lock( this.listener )
+                {
+                    if( this.listener.Server.IsBound )
+                        this.listener.BeginAcceptTcpClient(this.AcceptConnection, null);
+                }
             }
         }
 
