@@ -22,7 +22,13 @@ namespace Privobex.BuildMaster.Tests
                     using( var client = Agent.Connect(port) )
                     {
                         Assert.True(Agent.WaitFor(() => !File.Exists(lockFile), 10));
+
+                        // Restart stops the listener, which leaves the agent running; the /rs
+                        // process it starts needs the Windows service manager and fails here.
+                        Agent.Send(client.GetStream(), "Restart");
                     }
+
+                    Assert.False(agent.WaitForExit(1000));
                 }
                 finally
                 {
@@ -147,13 +153,14 @@ namespace Privobex.BuildMaster.Tests
                     }
 
                     File.WriteAllText(Path.Combine(staged, "marker.dll"), "marker");
-                    // The answer comes only when stopping the listener leaves the agent running.
+                    // Under Mono the updater can't wait for a process that isn't its child, so it
+                    // may kill the agent before the answer.
                     using( var client = Agent.Connect(port) )
                     {
-                        Agent.Send(client.GetStream(), "CommitCoreUpdate");
+                        new BinaryWriter(client.GetStream()).Write("CommitCoreUpdate");
+                        Assert.True(agent.WaitForExit(60000));
                     }
 
-                    Assert.True(agent.WaitForExit(60000));
                     Assert.True(Agent.WaitFor(() => File.Exists(Path.Combine(dir, "marker.dll")), 60));
                 }
                 finally
