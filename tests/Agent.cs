@@ -31,9 +31,9 @@ namespace Privobex.BuildMaster.Tests
         /// </summary>
         public static string CopyOutput(int port)
         {
-            string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "agents", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
             var source = AppDomain.CurrentDomain.BaseDirectory;
+            string dir = Path.Combine(source, "agents", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
             foreach( var file in new[] { "bmtcpagent.exe", "Privobex.BuildMaster.Extensibility.dll", "Privobex.Stubs.dll" } )
             {
                 File.Copy(Path.Combine(source, file), Path.Combine(dir, file));
