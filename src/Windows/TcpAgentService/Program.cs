@@ -71,6 +71,8 @@ namespace Privobex.BuildMaster.Windows.TcpAgentService
         /// </summary>
         private static int UpdateService(string serviceName, int processId)
         {
+            // Set when a file is still locked after its last attempt.
+            bool copyFailed = false;
             using( var sc = new ServiceController(serviceName) )
             {
                 // attempt to wait for process to stop
@@ -155,6 +157,8 @@ namespace Privobex.BuildMaster.Windows.TcpAgentService
                         }
                     }
                     while( fileLocked && attempts < 100 );
+
+                    copyFailed |= fileLocked;
                 }
 
                 // A pause after copying before the service is started again.
@@ -192,8 +196,8 @@ namespace Privobex.BuildMaster.Windows.TcpAgentService
                 while( started && tries < 30 );
             }
 
-            // Always returns 0, even if copies or the start never succeeded.
-            return 0;
+            // Returns -1 when a file was left uncopied; a start that never succeeded still returns 0.
+            return copyFailed ? -1 : 0;
         }
 
         /// <summary>
