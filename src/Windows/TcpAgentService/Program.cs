@@ -273,8 +273,8 @@ namespace Privobex.BuildMaster.Windows.TcpAgentService
             string pass = this.Args("Password").Value;
 
             using( var service = WindowsService.CreateService(
-                Privobex.BuildMaster.Windows.TcpAgentService.TcpAgentConfig.ServiceName,
-                "BuildMaster Agent Host Service (" + Privobex.BuildMaster.Windows.TcpAgentService.TcpAgentConfig.ServiceName + ")",
+                TcpAgentConfig.ServiceName,
+                "BuildMaster Agent Host Service (" + TcpAgentConfig.ServiceName + ")",
                 string.Format(@"""{0}"" /s", Assembly.GetExecutingAssembly().Location),
                 user,
                 pass)
@@ -298,7 +298,7 @@ namespace Privobex.BuildMaster.Windows.TcpAgentService
             // running or cannot be stopped.
             try
             {
-                using( var controller = new ServiceController(Privobex.BuildMaster.Windows.TcpAgentService.TcpAgentConfig.ServiceName) )
+                using( var controller = new ServiceController(TcpAgentConfig.ServiceName) )
                 {
                     if( controller.Status == ServiceControllerStatus.Running )
                     {
@@ -311,7 +311,7 @@ namespace Privobex.BuildMaster.Windows.TcpAgentService
             {
             }
 
-            using( var service = WindowsService.GetService(Privobex.BuildMaster.Windows.TcpAgentService.TcpAgentConfig.ServiceName) )
+            using( var service = WindowsService.GetService(TcpAgentConfig.ServiceName) )
             {
                 service.Delete();
             }

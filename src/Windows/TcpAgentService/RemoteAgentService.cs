@@ -16,7 +16,7 @@ namespace Privobex.BuildMaster.Windows.TcpAgentService
 
         private RemoteAgentService()
         {
-            this.ServiceName = Privobex.BuildMaster.Windows.TcpAgentService.TcpAgentConfig.ServiceName;
+            this.ServiceName = TcpAgentConfig.ServiceName;
         }
 
         /// <summary>
@@ -34,7 +34,7 @@ namespace Privobex.BuildMaster.Windows.TcpAgentService
                     if( titleAttribute != null )
                         return titleAttribute.Title;
                     else
-                        return Privobex.BuildMaster.Windows.TcpAgentService.TcpAgentConfig.ServiceName;
+                        return TcpAgentConfig.ServiceName;
                 }
                 else
                     return descriptionAttribute.Description;
@@ -51,13 +51,13 @@ namespace Privobex.BuildMaster.Windows.TcpAgentService
             // Outgoing web requests use the machine's system proxy settings.
             WebRequest.DefaultWebProxy = WebRequest.GetSystemWebProxy();
 
-            ExtensionsManager.SetEnvironmentConfiguration(Privobex.BuildMaster.Windows.TcpAgentService.TcpAgentConfig.AgentExtensionsPath, Path.Combine(Privobex.BuildMaster.Windows.TcpAgentService.TcpAgentConfig.BaseWorkingDirectory, "ExtTemp"));
+            ExtensionsManager.SetEnvironmentConfiguration(TcpAgentConfig.AgentExtensionsPath, Path.Combine(TcpAgentConfig.BaseWorkingDirectory, "ExtTemp"));
 
             if( interactive )
             {
                 Console.WriteLine("BuildMaster TCP Agent Interactive Mode");
                 Console.WriteLine();
-                Logger.AddMessenger(new Privobex.Diagnostics.ConsoleMessenger());
+                Logger.AddMessenger(new ConsoleMessenger());
                 var instance = new RemoteAgentService();
                 instance.ServiceStart();
 
@@ -103,7 +103,7 @@ namespace Privobex.BuildMaster.Windows.TcpAgentService
                     File.Delete(lockFile);
                 }, 5, 1000, "Delete lock file");
 
-            listener = new TcpAgentListener(Privobex.BuildMaster.Windows.TcpAgentService.TcpAgentConfig.Port);
+            listener = new TcpAgentListener(TcpAgentConfig.Port);
             listener.Start();
         }
 

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using Privobex.BuildMaster.Extensibility.Agents.LegacyTcp;
 using Privobex.Diagnostics;
 
@@ -57,12 +56,12 @@ namespace Privobex.BuildMaster.Windows.TcpAgentService
                 {
                     try
                     {
-                        string certName = Privobex.BuildMaster.Windows.TcpAgentService.TcpAgentConfig.CertificateName;
+                        string certName = TcpAgentConfig.CertificateName;
                         TcpAgentHost host;
                         if( string.IsNullOrEmpty(certName) )
-                            host = new TcpAgentHost(tcpClient, this, Privobex.BuildMaster.Windows.TcpAgentService.TcpAgentConfig.SecurityToken);
+                            host = new TcpAgentHost(tcpClient, this, TcpAgentConfig.SecurityToken);
                         else
-                            host = new TcpAgentHost(tcpClient, this, Privobex.BuildMaster.Windows.TcpAgentService.TcpAgentConfig.SecurityToken, certName);
+                            host = new TcpAgentHost(tcpClient, this, TcpAgentConfig.SecurityToken, certName);
 
                         host.ConnectionClosed += this.HandleConnectionClosed;
 
@@ -167,7 +166,7 @@ namespace Privobex.BuildMaster.Windows.TcpAgentService
             {
                 args = "/rs ";
             }
-            args += string.Format("{0} /p {1}", Privobex.BuildMaster.Windows.TcpAgentService.TcpAgentConfig.ServiceName, Process.GetCurrentProcess().Id);
+            args += string.Format("{0} /p {1}", TcpAgentConfig.ServiceName, Process.GetCurrentProcess().Id);
 
             var psi = new ProcessStartInfo
             {
