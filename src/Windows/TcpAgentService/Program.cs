@@ -164,10 +164,9 @@ namespace Privobex.BuildMaster.Windows.TcpAgentService
                 // A pause after copying before the service is started again.
                 Thread.Sleep(2000);
 
-                bool started = false;
+                bool retry = false;
                 int tries = 0;
-                // Despite its name, started is true while a retry is still needed: each failure
-                // waits a second, for at most 30 failed tries.
+                // Each failure waits a second before the next try, for at most 30 failed tries.
                 do
                 {
                     try
@@ -184,16 +183,16 @@ namespace Privobex.BuildMaster.Windows.TcpAgentService
                             sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                         }
 
-                        started = false;
+                        retry = false;
                     }
                     catch
                     {
-                        started = true;
+                        retry = true;
                         tries++;
                         Thread.Sleep(1000);
                     }
                 }
-                while( started && tries < 30 );
+                while( retry && tries < 30 );
             }
 
             // Returns -1 when a file was left uncopied; a start that never succeeded still returns 0.
@@ -232,11 +231,10 @@ namespace Privobex.BuildMaster.Windows.TcpAgentService
                     }
                 }
 
-                // The restart loop below works the same way as in UpdateService, including the
-                // inverted meaning of started.
+                // The restart loop below works the same way as in UpdateService.
                 Thread.Sleep(2000);
 
-                bool started = false;
+                bool retry = false;
                 int tries = 0;
                 do
                 {
@@ -252,16 +250,16 @@ namespace Privobex.BuildMaster.Windows.TcpAgentService
                             sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                         }
 
-                        started = false;
+                        retry = false;
                     }
                     catch
                     {
-                        started = true;
+                        retry = true;
                         tries++;
                         Thread.Sleep(1000);
                     }
                 }
-                while( started && tries < 30 );
+                while( retry && tries < 30 );
             }
 
             return 0;
