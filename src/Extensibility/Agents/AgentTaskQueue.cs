@@ -50,7 +50,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents
                 }
                 else
                 {
-                    Logger.Error(string.Format("Task \"{0}\" failed after {1} attempts ({2})", currentTask.Description, currentTask.TotalRetries, ex.Message));
+                    Logger.Error(string.Format("Task \"{0}\" failed after {1} attempts ({2})", currentTask.Description, currentTask.TotalAttempts, ex.Message));
                 }
             }
 
@@ -71,15 +71,15 @@ namespace Privobex.BuildMaster.Extensibility.Agents
             private int currentAttempt;
             private Timer timer;
 
-            public AgentTask(Action action, int retryCount, int retryDelay, string description)
+            public AgentTask(Action action, int attemptCount, int retryDelay, string description)
             {
                 this.Action = action;
-                this.TotalRetries = retryCount;
+                this.TotalAttempts = attemptCount;
                 this.RetryDelay = retryDelay;
                 this.Description = description;
             }
 
-            public int TotalRetries { get; private set; }
+            public int TotalAttempts { get; private set; }
             public int CurrentAttempt { get { return this.currentAttempt; } }
             public int RetryDelay { get; private set; }
             public Action Action { get; private set; }
@@ -87,7 +87,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents
 
             public bool IncrementAttempt()
             {
-                return (Interlocked.Increment(ref this.currentAttempt) < this.TotalRetries);
+                return (Interlocked.Increment(ref this.currentAttempt) < this.TotalAttempts);
             }
 
             public void SetTimer()
